@@ -15,6 +15,11 @@ namespace OppHistory4Act.Internal
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void InitializeInstance(RuntimeInitializer instance)
+		{
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public RuntimeInitializer()
 		{
 			// Each new instance is handed to InitializeInstance as construction finishes.
