@@ -93,4 +93,48 @@ namespace OppHistory4Act.Tests
             Assert.Single(lines, l => l.EndsWith(" : [INFO] : Key = k" + id));
         }
     }
+
+    public class HostProcessTests
+    {
+        [Fact]
+        public void HostExitsCleanlyWithTheLogClosedAndOldLogsCleaned()
+        {
+            string home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string appData = Path.Combine(home, ".config");
+            string folder = Path.GetDirectoryName(PluginTests.LogFile(appData));
+            string oldLog = Path.Combine(folder, "OppHistory4Act_1-2-2020_Logfile.txt");
+            string otherFile = Path.Combine(folder, "other.txt");
+            Directory.CreateDirectory(folder);
+            foreach (string file in new[] { oldLog, otherFile })
+            {
+                File.WriteAllText(file, "");
+                File.SetLastWriteTime(file, DateTime.Now.AddDays(-40));
+            }
+
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "ActStub.exe")}\" \"{Path.Combine(bin, "OppHistory4Act.dll")}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.Write("opportunity Deal Ann\nlogon\nhistory Deal\n");
+                host.StandardInput.Close();
+                Assert.Equal("history 1: Ann", host.StandardOutput.ReadToEnd().Trim());
+                host.WaitForExit();
+                Assert.Equal(0, host.ExitCode);
+            }
+
+            string log = File.ReadAllText(PluginTests.LogFile(appData));
+            Assert.DoesNotContain("\r", log);
+            Assert.EndsWith(@"=====\r\nLogging Stopped" + Environment.NewLine, log);
+            Assert.False(File.Exists(oldLog));
+            Assert.True(File.Exists(otherFile));
+            Directory.Delete(home, true);
+        }
+    }
 }

@@ -45,7 +45,7 @@ namespace ZalmeRia.HistoryWatch
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void OnUnLoad()
         {
-
+            logger.Dispose();
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void OnCreateHistoryComplete(History o)

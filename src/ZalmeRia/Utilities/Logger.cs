@@ -336,9 +336,9 @@ namespace ZalmeRia.Utilities
 
                 try
                 {
-                    // Newlines are escaped so that each entry stays on one physical line, e.g.
-                    // "a\nb" is written as the five characters a\nb.
-                    string time      = text.Replace( "\n", @"\n" );
+                    // Carriage returns and newlines are escaped so that each entry stays on one
+                    // physical line, e.g. "a\nb" is written as the five characters a\nb.
+                    string time      = text.Replace( "\r", @"\r" ).Replace( "\n", @"\n" );
                     DateTime now     = DateTime.Now;
                     string logEntry  = $"{now.ToShortDateString()} {now.ToLongTimeString()} : [{level}] : {time}";
 
@@ -396,9 +396,9 @@ namespace ZalmeRia.Utilities
 
                 try
                 {
-                    // The message holds "\r\n", but the writer turns only "\n" into a literal
-                    // "\n", so this entry is written as one line with a stray carriage return in
-                    // it. The lock is re-entrant, so this nested call does not deadlock.
+                    // The message holds "\r\n", which the writer escapes, so this entry is
+                    // written as one line. The lock is re-entrant, so this nested call does not
+                    // deadlock.
                     WriteToLogFileInternal( "=====================================\r\nLogging Stopped", LogLevel.INFO );
                 }
                 catch { }
@@ -412,13 +412,14 @@ namespace ZalmeRia.Utilities
 
         /// <summary>
         /// The Lazy singleton holds a static reference to the instance, so this finalizer only runs
-        /// when the process or domain shuts down. The writer it closes may already have been
-        /// finalized by then.
+        /// when the process or domain shuts down. The stream it closes may already have been
+        /// finalized by then, and closing it then throws; that is ignored, so the process still
+        /// exits cleanly.
         /// </summary>
         ~Logger()
         {
             // Finalizer as safety net - try to clean up if Dispose wasn't called
-            Dispose();
+            try { Dispose(); } catch { }
         }
 
         #endregion
