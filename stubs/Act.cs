@@ -7,6 +7,7 @@ using System.Linq;
 using Act.Framework;
 using Act.Framework.Contacts;
 using Act.Framework.Histories;
+using Act.Framework.Opportunities;
 using Act.Shared.Collections;
 
 namespace Act.Shared.Collections
@@ -98,14 +99,14 @@ namespace Act.Framework.Opportunities
 {
     public class Opportunity
     {
+        private readonly string name;
         private readonly ContactList contacts;
 
         public Opportunity(string name, ContactList contacts)
         {
-            Name = name;
+            this.name = name;
             this.contacts = contacts;
         }
-        public string Name { get; }
 
         public ContactList GetContacts(SortCriteria sortCriteria)
         {
@@ -114,7 +115,7 @@ namespace Act.Framework.Opportunities
 
         public override string ToString()
         {
-            return Name;
+            return name;
         }
     }
 
@@ -128,8 +129,6 @@ namespace Act.Framework.Opportunities
 
 namespace Act.Framework.Histories
 {
-    using Act.Framework.Opportunities;
-
     public class History
     {
         private readonly HistoryManager manager;
