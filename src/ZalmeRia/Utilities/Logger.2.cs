@@ -93,8 +93,9 @@ namespace ZalmeRia.Utilities
                     // Generate and store the log file path
                     string newLogPath = Path.Combine(_logFolder, GenerateLogFileName());
 
-                    // Only change if different (prevents unnecessary file recreation)
-                    if (_logFilePath != newLogPath)
+                    // Only change if different (prevents unnecessary file recreation), or if the
+                    // file failed to open before and has no writer
+                    if (_logFilePath != newLogPath || _logWriter == null)
                     {
                         CloseLogFile();
                         _logFilePath = newLogPath;
@@ -154,6 +155,9 @@ namespace ZalmeRia.Utilities
             {
                 _logFileStream.Dispose();
             }
+
+            _logWriter = null;
+            _logFileStream = null;
         }
 
         // regulate - Explicit method to start regulating into a new file
@@ -213,7 +217,10 @@ namespace ZalmeRia.Utilities
             Log("Process Name: " + Process.GetCurrentProcess()?.ProcessName);
             Log("Machine Name: " + Environment.MachineName);
             Log("User Name: " + Environment.UserDomainName + "\\" + Environment.UserName);
-            Log("Current Identity: " + WindowsIdentity.GetCurrent().Name);
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                Log("Current Identity: " + identity.Name);
+            }
             Log("Is Administrator: " + IsAdministrator().ToString());
             Log("Process Bitness: " + (IntPtr.Size == 4 ? "32-bit" : "64-bit"));
         }
@@ -297,9 +304,9 @@ namespace ZalmeRia.Utilities
 
                 try
                 {
-                    // Windows line breaks are collapsed so each entry stays on one line for
-                    // line-based readers. A lone "\n" is not replaced.
-                    string cleanText = messageText.Replace("\r\n", "\r");
+                    // Windows line breaks are written as the four characters \r\n so each entry
+                    // stays on one line for line-based readers. A lone "\n" is not replaced.
+                    string cleanText = messageText.Replace("\r\n", @"\r\n");
                     DateTime now = DateTime.Now;
                     // {2,-7} left-aligns the level in a 7-character column, so message text starts
                     // at the same column for every level.

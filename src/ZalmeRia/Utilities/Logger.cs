@@ -80,8 +80,8 @@ namespace ZalmeRia.Utilities
 
                     // The path only changes when the date part of the name changes, so calling
                     // this again on the same day reuses the open stream and only writes a new
-                    // header.
-                    if ( _logFilePath != newPath )
+                    // header. A file that failed to open has no writer and is tried again.
+                    if ( _logFilePath != newPath || _logWriter == null )
                     {
                         CloseStream();
 
@@ -134,7 +134,8 @@ namespace ZalmeRia.Utilities
 #region CloseStream
 
         /// <summary>
-        /// Closes and disposes the current <see cref="_logWriter"/> and <see cref="_logStream"/>.
+        /// Closes and disposes the current <see cref="_logWriter"/> and <see cref="_logStream"/>,
+        /// then clears both.
         /// Must only be called while holding <see cref="_lock"/>.
         /// </summary>
         private void CloseStream()
@@ -144,6 +145,9 @@ namespace ZalmeRia.Utilities
 
             _logStream?.Close();
             _logStream?.Dispose();
+
+            _logWriter = null;
+            _logStream = null;
         }
 
 #endregion
@@ -225,7 +229,8 @@ namespace ZalmeRia.Utilities
             Log( $"WindowsIdentity.GetCurrent = {System.Diagnostics.Process.GetCurrentProcess()?.ProcessName}" );
             Log( $"HOSTNAME = {System.Environment.MachineName}" );
             Log( $"USERDOMAIN = {System.Environment.UserDomainName} USERNAME = {System.Environment.UserName}" );
-            Log( $"IdentityClaim = {System.Security.Principal.WindowsIdentity.GetCurrent().Name}" );
+            using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+            Log( $"IdentityClaim = {identity.Name}" );
             Log( $"IsAdm = {IsAdministrator()}" );
             Log( $"64 Bit OS = {IntPtr.Size == 8}" );
         }
