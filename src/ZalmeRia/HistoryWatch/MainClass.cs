@@ -27,7 +27,7 @@ namespace ZalmeRia.HistoryWatch
             actApplication.AfterLogon += new EventHandler(OnAfterLogon);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnAfterLogon(object o, EventArgs v)
+        private void OnAfterLogon(object sender, EventArgs e)
         {
             try
             {
@@ -37,9 +37,9 @@ namespace ZalmeRia.HistoryWatch
                 // each new history.
                 actApplication.ActFramework.Histories.CreateHistoryComplete += new HistoryManager.CreateHistoryCompleteDelegate(OnCreateHistoryComplete);
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
-                MessageBox.Show(exe.ToString());
+                MessageBox.Show(ex.ToString());
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -48,24 +48,24 @@ namespace ZalmeRia.HistoryWatch
             logger.Dispose();
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void OnCreateHistoryComplete(History o)
+        private void OnCreateHistoryComplete(History history)
         {
             ContactList oppContacts = null;
             ContactList histContacts = null;
             try
             {
                 logger.Log("OpportunityHistory4Activities - Running - Fixing Histories if needed");
-                OpportunityList tempOppList = (OpportunityList)o.OpportunityList;
+                OpportunityList tempOppList = (OpportunityList)history.OpportunityList;
                 if (tempOppList == null)
                 {
                     logger.Log("OpportunityList is null");
                     return;
                 }
-                foreach (Opportunity opps in tempOppList)
+                foreach (Opportunity opp in tempOppList)
                 {
-                    logger.Log("Fixing Opportunity History for Opp = " + opps);
-                    oppContacts = (ContactList)opps.GetContacts(null);
-                    histContacts = (ContactList)o.ContactList;
+                    logger.Log("Fixing Opportunity History for Opp = " + opp);
+                    oppContacts = (ContactList)opp.GetContacts(null);
+                    histContacts = (ContactList)history.ContactList;
 
                     if (oppContacts == null || oppContacts.Count == 0)
                     {
@@ -78,19 +78,20 @@ namespace ZalmeRia.HistoryWatch
                     if (histContacts != null && histContacts.Count != 0)
                         continue;
 
-                    // With several opportunities, histContacts is read again from o.ContactList
-                    // each pass, so once one opportunity fills the list, the later ones skip at
-                    // the check above and the first opportunity with contacts wins.
-                    o.ContactList = oppContacts;
+                    // With several opportunities, histContacts is read again from
+                    // history.ContactList each pass, so once one opportunity fills the list, the
+                    // later ones skip at the check above and the first opportunity with contacts
+                    // wins.
+                    history.ContactList = oppContacts;
                 }
                 // Update runs once after the loop, and also when nothing was changed.
-                o.Update();
+                history.Update();
             }
-            catch (Exception exe)
+            catch (Exception ex)
             {
                 // Errors are only logged and never rethrown, so a failed save does not interrupt
                 // the history creation that raised the event.
-                logger.Log(exe.Message, LogLevel.ERROR);
+                logger.Log(ex.Message, LogLevel.ERROR);
             }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -99,14 +100,11 @@ namespace ZalmeRia.HistoryWatch
             try
             {
                 List<Guid> contactIDList = new List<Guid>();
-                Guid[] ContIDs = new Guid[0];
 
                 foreach (Contact c in contactList)
                     contactIDList.Add(c.ID);
 
-                ContIDs = contactIDList.ToArray();
-
-                return actApplication.ActFramework.Contacts.GetContactsByID(null, ContIDs);
+                return actApplication.ActFramework.Contacts.GetContactsByID(null, contactIDList.ToArray());
             }
             catch (Exception ex)
             {
@@ -115,31 +113,30 @@ namespace ZalmeRia.HistoryWatch
             return null;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void TransferContactsFromOppToHistories(ContactList oppContacts, History o)
+        private void TransferContactsFromOppToHistories(ContactList oppContacts, History history)
         {
             try
             {
-                ContactList histContacts = (ContactList)o.ContactList;
-                List<Contact> tempHisPosition = new List<Contact>();
+                ContactList histContacts = (ContactList)history.ContactList;
+                List<Contact> mergedContacts = new List<Contact>();
                 foreach (Contact c in histContacts)
-                    tempHisPosition.Add(c);
+                    mergedContacts.Add(c);
 
                 foreach (Contact c in oppContacts)
                 {
                     // Contains uses Contact equality, which avoids adding a duplicate only when
                     // the same contact compares equal.
-                    if (tempHisPosition.Contains(c))
+                    if (mergedContacts.Contains(c))
                         continue;
 
                     logger.Log("Adding contact to Opportunity History - " + c.FullName);
-                    tempHisPosition.Add(c);
+                    mergedContacts.Add(c);
                 }
 
-                // The merged list is reloaded by ID so that it can be assigned to o.ContactList as
-                // a ContactList.
-                ContactList returnList = GetOppContactList(tempHisPosition);
-                o.ContactList = returnList;
-                o.Update();
+                // The merged list is reloaded by ID so that it can be assigned to
+                // history.ContactList as a ContactList.
+                history.ContactList = GetOppContactList(mergedContacts);
+                history.Update();
                 logger.Log("Updating Opp History - Passed");
             }
             catch (Exception ex)
