@@ -1,7 +1,3 @@
-using Act.UI;
-using System.Linq;
-using System.Windows.Forms;
-
 namespace ZalmeRia.Utilities
 {
     /// <summary>

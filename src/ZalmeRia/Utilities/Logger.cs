@@ -76,7 +76,7 @@ namespace ZalmeRia.Utilities
                     if ( !Directory.Exists( _logDirectory ) )
                         Directory.CreateDirectory( _logDirectory );
 
-                    string newPath = Path.Combine( _logDirectory, GetMonthDayDate() );
+                    string newPath = Path.Combine( _logDirectory, GetLogFileName() );
 
                     // The path only changes when the date part of the name changes, so calling
                     // this again on the same day reuses the open stream and only writes a new
@@ -102,7 +102,6 @@ namespace ZalmeRia.Utilities
                     // This is non-fatal; the plugin continues
                 }
             }
-            return;
         }
 
 #endregion
@@ -204,7 +203,7 @@ namespace ZalmeRia.Utilities
             foreach ( string subKeyPath in registryPaths )
             {
                 Log( $"registry subKeyPath checked = LocalMachine\\{subKeyPath}" );
-                using var regKey = ( Microsoft.Win32.RegistryKey ) lm.OpenSubKey( subKeyPath );
+                using var regKey = lm.OpenSubKey( subKeyPath );
                 if ( regKey != null )
                 {
                     Log( $"   InstallPath = {regKey.GetValue( "InstallPath", "" )}" );
@@ -300,13 +299,13 @@ namespace ZalmeRia.Utilities
 
 #endregion
 
-#region GetMonthDayDate
+#region GetLogFileName
 
         /// <summary>
         /// Builds the log file name from the label and the current date
         /// (e.g., "OppHistory4Act_12-2-2024_Logfile.txt")
         /// </summary>
-        private static string GetMonthDayDate()
+        private static string GetLogFileName()
         {
             DateTime now = DateTime.Now;
             // Month and day have no zero padding and the order is month-day-year, so the names do
@@ -343,9 +342,9 @@ namespace ZalmeRia.Utilities
                 {
                     // Carriage returns and newlines are escaped so that each entry stays on one
                     // physical line, e.g. "a\nb" is written as the five characters a\nb.
-                    string time      = text.Replace( "\r", @"\r" ).Replace( "\n", @"\n" );
-                    DateTime now     = DateTime.Now;
-                    string logEntry  = $"{now.ToShortDateString()} {now.ToLongTimeString()} : [{level}] : {time}";
+                    string escapedText = text.Replace( "\r", @"\r" ).Replace( "\n", @"\n" );
+                    DateTime now       = DateTime.Now;
+                    string logEntry    = $"{now.ToShortDateString()} {now.ToLongTimeString()} : [{level}] : {escapedText}";
 
                     _logWriter.WriteLine( logEntry );
                     // Flushing after every entry keeps the file complete if the process ends
