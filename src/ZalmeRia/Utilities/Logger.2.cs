@@ -56,7 +56,7 @@ namespace ZalmeRia.Utilities
             }
         }
 
-        // regulate - Private constructor
+        // Private constructor
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         private Logger()
         {
@@ -104,7 +104,7 @@ namespace ZalmeRia.Utilities
 
                     // This line is written whether a new file was opened or the existing one was
                     // kept.
-                    OperateLogFile("Logger initialized", LogLevel.INFO);
+                    WriteToLogFile("Logger initialized", LogLevel.INFO);
 
                     if (!_isShuttingDown)
                     {
@@ -118,7 +118,7 @@ namespace ZalmeRia.Utilities
             }
         }
 
-        // regulate - Create log file
+        // Create log file
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         private void CreateLogFile()
         {
@@ -160,15 +160,15 @@ namespace ZalmeRia.Utilities
             _logFileStream = null;
         }
 
-        // regulate - Explicit method to start regulating into a new file
+        // Explicit method to start rotating into a new file
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public void RegenLogFile()
         {
-            // Simply call Initialize() which will regulate into the new file
+            // Simply call Initialize() which will rotate into the new file
             Initialize();
         }
 
-        // regulate - Write diagnostic info to help admins
+        // Write diagnostic info to help admins
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         private void WriteDiagnosticInfo()
         {
@@ -241,7 +241,7 @@ namespace ZalmeRia.Utilities
             }
         }
 
-        // regulate - context
+        // Build the log file name
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         private static string GenerateLogFileName()
         {
@@ -286,9 +286,9 @@ namespace ZalmeRia.Utilities
 
         // Write a timestamped line to the current log file
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
-        private void OperateLogFile(string messageText, LogLevel severity)
+        private void WriteToLogFile(string messageText, LogLevel severity)
         {
-            // FAST EXIT #1: If disposed, don't accept new messages
+            // Fast exit: if disposed, don't accept new messages
             if (_isDisposed)
                 return;
 
@@ -310,13 +310,13 @@ namespace ZalmeRia.Utilities
                     DateTime now = DateTime.Now;
                     // {2,-7} left-aligns the level in a 7-character column, so message text starts
                     // at the same column for every level.
-                    string timestampText = String.Format("[{0} {1}] [{2,-7}] {3}",
+                    string logEntry = String.Format("[{0} {1}] [{2,-7}] {3}",
                         now.ToShortDateString(),
                         now.ToLongTimeString(),
                         severity,
                         cleanText
                     );
-                    _logWriter.WriteLine(timestampText);
+                    _logWriter.WriteLine(logEntry);
                     // Every entry is flushed immediately, so lines written before a crash stay in
                     // the file.
                     _logWriter.Flush();
@@ -335,13 +335,13 @@ namespace ZalmeRia.Utilities
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public void Log(string text)
         {
-            OperateLogFile(text, LogLevel.INFO);
+            WriteToLogFile(text, LogLevel.INFO);
         }
 
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public void Log(string text, LogLevel level)
         {
-            OperateLogFile(text, level);
+            WriteToLogFile(text, level);
         }
 
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
@@ -351,7 +351,7 @@ namespace ZalmeRia.Utilities
             // another thread may dispose in between.
             if (_isDisposed) return;
 
-            // OperateLogFile reenters this lock. _isDisposed is set only after the final line, so
+            // WriteToLogFile reenters this lock. _isDisposed is set only after the final line, so
             // "END of log" is still written before the stream closes.
             lock (_syncLock)
             {
@@ -359,7 +359,7 @@ namespace ZalmeRia.Utilities
 
                 try
                 {
-                    OperateLogFile("END of log", LogLevel.INFO);  // Log the end of the session
+                    WriteToLogFile("END of log", LogLevel.INFO);  // Log the end of the session
                 }
                 catch { /* Suppress final Log call errors */ }
 
